@@ -465,15 +465,17 @@ namespace Dalvavia
 
             // Once uses exceed the limit, for example 11 uses with a limit of 10, the worker is
             // told to exit. With the default of -1 workers are never retired.
-            if (_MaxUsageCount > 0 && wp.UsageCount > _MaxUsageCount)
+            // The command's own timeout flag is kept; the Exit reply does not change it.
+            bool retired = _MaxUsageCount > 0 && wp.UsageCount > _MaxUsageCount;
+            if (retired)
             {
-                wp.GetResponse("Exit", timeout, out bTimeout);
+                wp.GetResponse("Exit", timeout, out _);
             }
 
 
-            // Status code 128 in any pipe-separated field marks the worker as exiting, so it is
-            // not reused before it is restarted.
-            this.FreeProcess(wp, !String.IsNullOrEmpty(Output) && Output.Split('|').Contains("128")); // 128 - exit after usage count reach exceeded
+            // A retired worker, or status code 128 in any pipe-separated field, marks the worker
+            // as exiting, so it is not reused before it is restarted.
+            this.FreeProcess(wp, retired || !String.IsNullOrEmpty(Output) && Output.Split('|').Contains("128")); // 128 - exit after usage count reach exceeded
             double time = (DateTime.Now - start).TotalMilliseconds;
             Utils.Log("AppPool.ProcessCommand finished in {0}ms", time);
 
