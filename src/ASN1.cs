@@ -204,8 +204,15 @@ namespace Dalvavia
 
 													ASN1.ReadLength(data, ref index);
 
-													// IA5_STRING - two char code "cs" or "de", etc
+													// IA5_STRING - URL of the PDS
 													if (data[index++] == IA5_STRING)
+													{
+														int len = ASN1.ReadLength(data, ref index);
+														index += len;
+													}
+
+													// PRINTABLE_STRING - two char code "cs" or "de", etc
+													if (data[index++] == PRINTABLE_STRING)
 													{
 														int lang = ASN1.ReadLength(data, ref index);
 														byte[] langBytes = new byte[lang];
@@ -213,13 +220,6 @@ namespace Dalvavia
 														OID += OID.IndexOf('=') > 0 ? "; " : "=";
 														OID += Encoding.UTF8.GetString(langBytes, 0, lang);
 														index += lang;
-													}
-
-													// PRINTABLE_STRING - OID of profile
-													if (data[index++] == PRINTABLE_STRING)
-													{
-														int len = ASN1.ReadLength(data, ref index);
-														index += len;
 													}
 												}
 											}

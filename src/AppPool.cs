@@ -236,9 +236,10 @@ namespace Dalvavia
 						// worker waits for input while the caller waits for its reply.
 						p.StandardInput.AutoFlush = true;
 
-						// Only when stderr is consumed here can a worker that writes heavily to
-						// stderr block on a full pipe; otherwise stderr is left for the
-						// startup-failure path to read.
+						// With logging on, stderr is consumed here from the start; otherwise it is
+						// left for the startup-failure path to read and drained once the worker
+						// has started, so a worker that writes heavily to it never blocks on a
+						// full pipe.
 						if (Configuration.GetBool("LogStdErrOfWorkerProcesses", false))
 						{
 							Thread ErrorCatcher = new Thread(new ParameterizedThreadStart(StdErrorHandler));
@@ -306,6 +307,9 @@ namespace Dalvavia
 
 							Utils.Log("AppPool - process created, ID = {0}", wp != null ? wp.Process.Id.ToString() : "(null)");
 
+							if (!Configuration.GetBool("LogStdErrOfWorkerProcesses", false))
+								p.BeginErrorReadLine();
+
 							// Send init command
 							if (!String.IsNullOrEmpty(_InitCommand))
 							{
@@ -336,6 +340,13 @@ namespace Dalvavia
 				catch (Exception E)
 				{
 					Utils.Log(Utils.LogLevels.Error, "AppPool - Exception in GetFreeProcess: {0}", E.ToString());
+					// Only a failed init or config command leaves wp set: that worker is killed and
+					// the failure is reported like a startup failure.
+					if (wp != null)
+					{
+						wp.KillProcess();
+						Result = E.Message;
+					}
 				}
 
 				Locker--;
@@ -450,6 +461,7 @@ namespace Dalvavia
                     wp.GetResponse("SetDebugLogSignPDF|true", timeout, out bTimeout);
                 if (!bTimeout)
                     break;
+                wp.KillProcess();
                 wp = GetProcess();
             }
 

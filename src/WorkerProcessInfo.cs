@@ -104,10 +104,12 @@ namespace Dalvavia
         public void WriteString(string format, params object[] args)
         {
             // For "sign|" commands the second field is masked as *** in the log, so only the log
-            // text changes; the real format is still sent below.
-            if (format.Contains("sign|"))
+            // text changes; the real text is still sent below. The formatted text is checked,
+            // since WriteCommand passes the whole command as an argument.
+            string text = String.Format(format, args);
+            if (text.Contains("sign|"))
             {
-                string[] s = format.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] s = text.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                 string res = "";
                 for (int i = 0; i < s.Length; i++)
                 {
@@ -116,10 +118,10 @@ namespace Dalvavia
                     else
                         res += s[i] + "|";
                 }
-                LogEx(LOG_BEGIN + ">>> " + res, args);
+                LogEx(LOG_BEGIN + ">>> " + res);
             }
-            else if (format.Contains("pfxpass="))
-                LogEx(LOG_BEGIN + ">>> " + format.Substring(0, format.IndexOf("pfxpass=")) + "' + hidden password");
+            else if (text.Contains("pfxpass="))
+                LogEx(LOG_BEGIN + ">>> " + text.Substring(0, text.IndexOf("pfxpass=")) + "' + hidden password");
 
             else
                 LogEx(LOG_BEGIN + ">>> " + format, args);
@@ -238,8 +240,8 @@ namespace Dalvavia
                         // The process is killed before the thread is aborted, so a thread blocked
                         // on the pipe sees end of stream instead of waiting on.
                         Process.Kill();
-                        // The worker is marked as waiting for a command again after the kill.
-                        Status = WorkerProcessStatus.WaitingForCommand;
+                        // The killed worker is marked as waiting for exit, so it is not handed out again.
+                        Status = WorkerProcessStatus.WaitingForExit;
                         Utils.Log(LOG_BEGIN + "Aborting CheckResponseError_internal thread #{0}", th.ManagedThreadId);
                         th.Abort();
                         th.Join(1); // join to avoid ThreadAbortException occurence outside try/catch
@@ -321,9 +323,9 @@ namespace Dalvavia
                     if (p.ErrorMessage.StartsWith("code "))
                     {
                         int i = 5;
-                        while ((p.ErrorMessage[i] >= '0') && (p.ErrorMessage[i] <= '9'))
+                        while (i < p.ErrorMessage.Length && (p.ErrorMessage[i] >= '0') && (p.ErrorMessage[i] <= '9'))
                             i++;
-                        if (p.ErrorMessage[i] == ':')
+                        if (i < p.ErrorMessage.Length && p.ErrorMessage[i] == ':')
                             p.ErrorMessage = p.ErrorMessage.Substring(i + 1).Trim();
                     }
                 }

@@ -120,9 +120,9 @@ namespace Dalvavia
                     if (p.ErrorMessage.StartsWith("code "))
                     {
                         int i = 5;
-                        while ((p.ErrorMessage[i] >= '0') && (p.ErrorMessage[i] <= '9'))
+                        while (i < p.ErrorMessage.Length && (p.ErrorMessage[i] >= '0') && (p.ErrorMessage[i] <= '9'))
                             i++;
-                        if (p.ErrorMessage[i] == ':')
+                        if (i < p.ErrorMessage.Length && p.ErrorMessage[i] == ':')
                             p.ErrorMessage = p.ErrorMessage.Substring(i + 1).Trim();
                     }
                 }

@@ -56,13 +56,13 @@ namespace Dalvavia.Tests
             string[] statements = ASN1.ParseQcStatements(Certificate("qualified"), out bool isOnSecureDevice, out bool isQualified, out string qcType);
 
             // The retention period's INTEGER and the semantics statement (11.2) are skipped;
-            // the PDS entries give their IA5String texts.
+            // the PDS entries give their languages.
             Assert.Equal(new[]
             {
                 "0.4.0.1862.1.1",
                 "0.4.0.1862.1.3",
                 "0.4.0.1862.1.4",
-                "0.4.0.1862.1.5=https://pds.test/en; https://pds.test/cs",
+                "0.4.0.1862.1.5=en; cs",
                 "0.4.0.1862.1.6=0.4.0.1862.1.6.1",
             }, statements);
             Assert.True(isOnSecureDevice);

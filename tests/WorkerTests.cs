@@ -32,6 +32,8 @@ namespace Dalvavia.Tests
             // The same process answers, and it got the init and config commands before.
             Assert.Equal(0, pool.ProcessCommand("Last", out output));
             Assert.Equal("Last response|0|sign|0|hello world", output);
+            // More stderr text than a pipe holds, with stderr logging off.
+            Assert.Equal(0, pool.ProcessCommand("Stderr|" + new string('x', 100000), out output, 5));
             pool.Recycle();
         }
 
@@ -66,6 +68,10 @@ namespace Dalvavia.Tests
             Exception e = Assert.Throws<InvalidOperationException>(() => pool.ProcessCommand("A", out output));
             Assert.StartsWith("Unable to start worker process", e.Message);
             Assert.Contains("boom", e.Message);
+
+            pool = new AppPool(Worker, "", "", 1, -1, false, "", "AdES_WP|1|bad init", false);
+            e = Assert.Throws<InvalidOperationException>(() => pool.ProcessCommand("A", out output));
+            Assert.Equal("bad init", e.Message);
         }
 
         [Fact]
@@ -96,11 +102,8 @@ namespace Dalvavia.Tests
             WorkerProcessException e = Assert.Throws<WorkerProcessException>(() => wp.CheckResponseError("X response"));
             Assert.Equal((5, 12, "bad input"), (e.Error, e.InternalError, e.Message));
 
-            wp.WriteString("Stderr|oops");
-            wp.ReadLine();
             wp.KillProcess();
             Assert.True(wp.Process.WaitForExit(5000));
-            Assert.Equal("oops\n", wp.ReadError());
         }
 
         [Fact]
@@ -111,6 +114,7 @@ namespace Dalvavia.Tests
 
             wp.WriteString("Sleep|3");
             Assert.Throws<TimeoutException>(() => wp.CheckResponseError("Sleep response"));
+            Assert.Equal(WorkerProcessStatus.WaitingForExit, wp.Status);
             Assert.True(wp.Process.WaitForExit(5000));
         }
 
@@ -137,7 +141,8 @@ namespace Dalvavia.Tests
             {
                 StartupResponse = "READY",
                 stdIn = stdIn,
-                stdOut = new MemoryStream(Encoding.UTF8.GetBytes("READY\nX response|0|ok\n\n"))
+                stdOut = new MemoryStream(Encoding.UTF8.GetBytes("READY\nX response|0|ok\n\n")),
+                stdErr = new MemoryStream(Encoding.UTF8.GetBytes("oops\n"))
             };
 
             wr.WriteCommand("X|0|ok");
@@ -145,6 +150,7 @@ namespace Dalvavia.Tests
             wr.CheckResponseError("X response");
             WorkerProcessException e = Assert.Throws<WorkerProcessException>(() => wr.CheckResponseError("X response"));
             Assert.Equal("Worker process exited unexpectedly", e.Message);
+            Assert.Equal("oops\n", wr.ReadError());
         }
 
         [Fact]
@@ -159,6 +165,10 @@ namespace Dalvavia.Tests
             Assert.Equal("Stderr response|oops", output);
             Assert.Equal(0, pool.ProcessCommand("Last", out output));
             Assert.Equal("Last response|0|setdebuglogsignpdf|true", output);
+            WorkerProcessInfo wp = pool.GetProcess();
+            wp.ExtLogging = true;
+            wp.WriteCommand("sign|{0}|doc", "key1");
+            wp.WriteCommand("load pfxpass={0}", "key2");
             pool.Recycle();
 
             string log = "";
@@ -166,6 +176,8 @@ namespace Dalvavia.Tests
                 log = File.ReadAllText(dir + "Dalvavia.log");
             Assert.Contains("worker.sh error: oops", log);
             Assert.Contains("Arguments: 'READY ***'", log);
+            Assert.Contains(">>> sign|***|doc|", log);
+            Assert.DoesNotContain("key", log);
         }
     }
 }
