@@ -41,9 +41,12 @@ namespace Dalvavia.Tests
         public void PoolRetiresAndReplacesWorkers()
         {
             AppPool pool = new AppPool(Worker, "", "", 1, 1);
+            WorkerProcessInfo wp = pool.GetProcess();
+            pool.FreeProcess(wp);
             pool.ProcessCommand("A|0|one", out string output);
             Assert.Equal(0, pool.ProcessCommand("B|0|two", out output));
             Assert.Equal("B response|0|two", output);
+            Assert.Equal(WorkerProcessStatus.WaitingForExitCode, wp.Status);
             pool.ProcessCommand("Last", out output);
             Assert.Equal("Last response|0|", output);
 
@@ -57,7 +60,7 @@ namespace Dalvavia.Tests
             Assert.Equal(3, pool.ProcessCommand("Sleep|3", out output, 1));
             Assert.Equal(0, pool.ProcessCommand("Last", out output));
             Assert.Equal("Last response|0|", output);
-            WorkerProcessInfo wp = pool.GetProcess();
+            wp = pool.GetProcess();
             pool.FreeProcess(wp);
             pool.Recycle();
             Assert.True(wp.Process.WaitForExit(5000));
