@@ -373,7 +373,7 @@ namespace Dalvavia
 			DateTime start = DateTime.Now;
 			// The first startup failure is tolerated and retried once after 100 ms; a second
 			// failure propagates to the caller.
-			bool ReportedIgnorePresentationError = true;
+			bool RetryAllowed = true;
 			do
 			{
 				try
@@ -384,8 +384,8 @@ namespace Dalvavia
 				}
 				catch (InvalidOperationException E)
 				{
-					if (ReportedIgnorePresentationError)
-						ReportedIgnorePresentationError = false;
+					if (RetryAllowed)
+						RetryAllowed = false;
 					else
 						throw E;
 				}

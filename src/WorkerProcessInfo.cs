@@ -146,7 +146,7 @@ namespace Dalvavia
         /// </summary>
         public long WriteStream(Stream src)
         {
-            Stream w = DumpFile == "" ? (Stream)stdIn : new CopyStream(stdIn, DumpFile);
+            Stream w = DumpFile == "" ? stdIn : new CopyStream(stdIn, DumpFile);
             long totalWritten = 0;
             if (src == null || src.Length == 0)
                 WriteString("0");
@@ -291,9 +291,9 @@ namespace Dalvavia
                     // is worker process alive?
                     if (String.IsNullOrEmpty(s) && Process.HasExited)
                     {
-                        string make = "Worker process exited unexpectedly";
-                        Utils.Log(Utils.LogLevels.Warning, LOG_BEGIN + "CheckResponseError_internal: " + make);
-                        throw new Exception(make);
+                        string message = "Worker process exited unexpectedly";
+                        Utils.Log(Utils.LogLevels.Warning, LOG_BEGIN + "CheckResponseError_internal: " + message);
+                        throw new Exception(message);
                     }
 
                     // is it the real response?
@@ -302,9 +302,9 @@ namespace Dalvavia
                         if (IgnoreUnexpectedLines)
                             continue;
 
-                        string make = "Unexpected response from worker process: " + s;
-                        Utils.Log(Utils.LogLevels.Warning, LOG_BEGIN + "CheckResponseError_internal: " + make);
-                        throw new Exception(make);
+                        string message = "Unexpected response from worker process: " + s;
+                        Utils.Log(Utils.LogLevels.Warning, LOG_BEGIN + "CheckResponseError_internal: " + message);
+                        throw new Exception(message);
                     }
 
                     break;

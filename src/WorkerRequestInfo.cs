@@ -90,9 +90,9 @@ namespace Dalvavia
                     // is worker process alive?
                     if (String.IsNullOrEmpty(s))
                     {
-                        string make = "Worker process exited unexpectedly";
-                        Utils.Log(Utils.LogLevels.Warning, LOG_BEGIN + "CheckResponseError_internal: " + make);
-                        throw new Exception(make);
+                        string message = "Worker process exited unexpectedly";
+                        Utils.Log(Utils.LogLevels.Warning, LOG_BEGIN + "CheckResponseError_internal: " + message);
+                        throw new Exception(message);
                     }
 
                     // is it the real response?
@@ -103,9 +103,9 @@ namespace Dalvavia
                         if (IgnoreUnexpectedLines)
                             continue;
 
-                        string make = "Unexpected response from worker process: " + s;
-                        Utils.Log(Utils.LogLevels.Warning, LOG_BEGIN + "CheckResponseError_internal: " + make);
-                        throw new Exception(make);
+                        string message = "Unexpected response from worker process: " + s;
+                        Utils.Log(Utils.LogLevels.Warning, LOG_BEGIN + "CheckResponseError_internal: " + message);
+                        throw new Exception(message);
                     }
 
                     break;

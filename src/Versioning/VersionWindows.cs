@@ -27,7 +27,7 @@ namespace Dalvavia.Versioning
         internal static extern NTSTATUS ntdll_RtlGetVersion(ref OSVERSIONINFOEXA versionInfo);
 
         [DllImport(USER32, EntryPoint = "GetSystemMetrics")]
-        internal static extern int ntdll_GetSystemMetrics(SystemMetric smIndex);
+        internal static extern int user32_GetSystemMetrics(SystemMetric smIndex);
 
         static NTSTATUS RtlGetVersion(ref OSVERSIONINFOEXA versionInfo)
         {
@@ -36,7 +36,7 @@ namespace Dalvavia.Versioning
 
         static int ReadSystemMetrics(SystemMetric smIndex)
         {
-            return ntdll_GetSystemMetrics(smIndex);
+            return user32_GetSystemMetrics(smIndex);
         }
 
         public static int MajorVersion
