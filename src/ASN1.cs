@@ -82,7 +82,7 @@ namespace Dalvavia
 			{
 				// Base-128 digits with bit 7 as the continuation flag; for example 0x86 0x48 gives
 				// 6*128+72 = 840.
-				value = (value = value << 7) | (Int32)(oid[i] & 0x7F);
+				value = (value << 7) | (oid[i] & 0x7F);
 
 				if ((oid[i] & 0x80) == 0)
 				{
@@ -153,10 +153,10 @@ namespace Dalvavia
 
 						if (tag1 == SEQUENCE)
 						{
-							int ostrLen = ASN1.ReadLength(qcs.RawData, ref index);
-							// Captured after the statement length is read, so endIndex + ostrLen
-							// is the first byte after this statement.
-							int endIndex = index; // Detection of unsupported part of qcstatements
+							int statementLength = ASN1.ReadLength(qcs.RawData, ref index);
+							// Captured after the statement length is read, so statementStart +
+							// statementLength is the first byte after this statement.
+							int statementStart = index; // Detection of unsupported part of qcstatements
 
 							// ... followed by [object identifier]
 							if (data[index++] == OID)
@@ -181,14 +181,14 @@ namespace Dalvavia
 								// Get QcStatements
 								else
 								{
-									if (index < endIndex + ostrLen)
+									if (index < statementStart + statementLength)
 									{
 										// [object identifier] is followed by [sequence]
 										if (data[index++] == SEQUENCE)
 										{
 											// ... explicit inner sequence
 											int seq2Len = ASN1.ReadLength(data, ref index);
-											int endIndex2 = index; // Detection of unsupported part of qcstatements
+											int seq2Start = index; // Detection of unsupported part of qcstatements
 
 											// Primary language and OID
 											if (OID == "0.4.0.1862.1.5")
@@ -196,7 +196,7 @@ namespace Dalvavia
 												// Each entry is a SEQUENCE of language and text; the
 												// language codes are appended, for example
 												// "0.4.0.1862.1.5=en; cs".
-												while (index < endIndex2 + seq2Len)
+												while (index < seq2Start + seq2Len)
 												{
 													// sequence
 													if (data[index++] != SEQUENCE)
@@ -244,11 +244,11 @@ namespace Dalvavia
 														qcType = "ESIGN";
 												}
 												else
-													index = endIndex2 + seq2Len;
+													index = seq2Start + seq2Len;
 											}
 											else
 												// Jump to index of next item in QcStatements
-												index = endIndex2 + seq2Len;
+												index = seq2Start + seq2Len;
 										}
 									}
 								}
@@ -264,7 +264,7 @@ namespace Dalvavia
 							else
 								// Jump to next sequence
 								// Unsupported part of extension
-								index = endIndex + ostrLen;
+								index = statementStart + statementLength;
 						}
 						else if (tag1 != BOOLEAN && tag1 != ENUMERATED) // !!! Check for possible boolean extension and ignore it
 							break;
@@ -348,9 +348,8 @@ namespace Dalvavia
 			byte[] res = new byte[endIndex];
 
 			Array.Copy(data, res, endIndex);
-			data = res;
 
-			return data;
+			return res;
 		}
 	}
 }

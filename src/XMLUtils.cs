@@ -76,7 +76,7 @@ namespace Dalvavia
         public static DateTime? GetDateTime2(XmlNode value, DateTime? defValue)
         {
             try
-            { return value != null && value.InnerXml != "" ? (DateTime?)Convert.ToDateTime(value.InnerXml) : defValue; }
+            { return value != null && value.InnerXml != "" ? Convert.ToDateTime(value.InnerXml) : defValue; }
             catch
             {
                 Utils.Log(Utils.LogLevels.Error, "GetDateTime - invalid date/time format: {0}", value.InnerXml);
